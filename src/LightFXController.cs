@@ -110,10 +110,8 @@ namespace LightFX
             if (this.affectControlerStatus)
                 this.controllerStatusManager.Enable();
 
-            // Nulling the tables makes later calls throw instead of returning NoInit, since the
-            // basic check reads the table's count.
-            this.deviceLeds = null;
-            this.modifiedDevice = null;
+            this.deviceLeds.Clear();
+            this.modifiedDevice.Clear();
 
             return LFX_Result.LFX_Success;
         }
@@ -836,8 +834,8 @@ namespace LightFX
                     int _index = 0;
                     while (_index < _leds.Count)
                     {
-                        // This compares references, and each LED is a separate copy, so in
-                        // practice every LED gets its own packet when zones were set individually.
+                        // PhysicalLed's == compares colours and action, so lights set alike
+                        // share one packet's mask.
                         if (_leds[_index] == _led)
                         {
                             _zoneLedMask |= (uint)(1 << _leds[_index].ID);

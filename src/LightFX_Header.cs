@@ -125,6 +125,43 @@ namespace LightFX {
     }
 
     /// <summary>
+    /// A colour with its brightness; brightness 255 shows the colour at full strength.
+    /// </summary>
+    [ComVisible(true)]
+    [StructLayout(LayoutKind.Sequential)]
+    public struct LFX_ColorStruct {
+        public byte brightness;
+        public byte red;
+        public byte green;
+        public byte blue;
+
+        public LFX_ColorStruct(byte brightness, byte red, byte green, byte blue) {
+            this.brightness = brightness;
+            this.red = red;
+            this.green = green;
+            this.blue = blue;
+        }
+
+        /// <summary>
+        /// The colour the light really shows, each channel scaled by brightness / 255, packed as
+        /// 0xRRGGBB.
+        /// </summary>
+        public uint ToRealColor() {
+            return (uint)(red * brightness / 255) << 16 | (uint)(green * brightness / 255) << 8 | (uint)(blue * brightness / 255);
+        }
+    }
+
+    [ComVisible(true)]
+    public enum LFX_DeviceType : int {
+        LFX_DevType_Unknown = 0,
+        LFX_DevType_Notebook = 1,
+        LFX_DevType_Desktop = 2,
+        LFX_DevType_Mouse = 3,
+        LFX_DevType_Keyboard = 4,
+        LFX_DevType_Custom = 5
+    };
+
+    /// <summary>
     /// LFX_Success is 0, so any non-zero value means the call did not succeed.
     /// </summary>
     [ComVisible(true)]
