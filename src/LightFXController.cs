@@ -97,15 +97,16 @@ namespace LightFX
 
         public LFX_Result LFX_Release()
         {
-            // The repository and communication service are disposed before the consumer thread is
-            // stopped, so a command already being sent may meet a disposed service.
             this.deviceRepository.Dispose();
-            this.communicationService.Dispose();
 
             this.continueRunning = false;
             // Clearing the run flag alone would leave the consumer blocked on its wait, so the
-            // event is signalled to let it see the flag and exit.
+            // event is signalled to let it see the flag and exit. A command already being sent is
+            // finished before the communication service is disposed.
             this.threadSendCommandWait.Set();
+            if (this._threadSendCommand != null)
+                this._threadSendCommand.Join();
+            this.communicationService.Dispose();
 
             if (this.affectControlerStatus)
                 this.controllerStatusManager.Enable();
@@ -753,10 +754,15 @@ namespace LightFX
                     Monitor.Exit(commandQueue);
 
                     // Updates that waited in the queue for 250 ms or more are dropped rather than
-                    // sent, so a backlog never plays stale colours out of order; only recent
-                    // snapshots reach the hardware.
+                    // sent, so a backlog never plays stale colours out of order; their devices are
+                    // marked modified again so the next update sends their current lights.
                     if (Environment.TickCount - _command.Time < 250)	// force ORDER!
                         this.processSendCommand(_command);
+                    else
+                        lock (this.deviceLeds)
+                            foreach (string _productId in _command.DevicesLeds.Keys)
+                                if (this.modifiedDevice.ContainsKey(_productId))
+                                    this.modifiedDevice[_productId] = true;
                 }
                 else
                     this.threadSendCommandWait.WaitOne();

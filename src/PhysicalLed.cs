@@ -99,11 +99,11 @@ namespace LightFX {
 
         /// <summary>
         /// The null test casts to object so that the comparison does not call this operator again
-        /// and recurse.
+        /// and recurse; two nulls are equal, a null and a light are not.
         /// </summary>
         public static bool operator ==(PhysicalLed led1, PhysicalLed led2) {
             if ((object)led1 == null || (object)led2 == null) {
-                return false;
+                return (object)led1 == (object)led2;
             }
             return led1.Equals(led2);
         }

@@ -4,6 +4,7 @@
 namespace AlienLabs.MasterIOBoard.Communication {
     using System;
     using System.Collections.Generic;
+    using System.Threading;
 
     public enum ResetModifiers {
         Skip
@@ -36,6 +37,11 @@ namespace AlienLabs.MasterIOBoard.Communication {
             }
         }
 
+        /// <summary>
+        /// How long one send takes, as a slow link would; 0 until set.
+        /// </summary>
+        public static int SendMilliseconds { get; set; }
+
         public static void ClearSent() {
             lock (sent) {
                 sent.Clear();
@@ -56,9 +62,10 @@ namespace AlienLabs.MasterIOBoard.Communication {
         }
 
         /// <summary>
-        /// A closed link sends nothing.
+        /// A link closed by the time the send is done sends nothing.
         /// </summary>
         public void SetVisualization(string productId, VisualizationData data) {
+            Thread.Sleep(SendMilliseconds);
             if (!open) {
                 return;
             }

@@ -30,6 +30,7 @@ namespace LightFX.Tests
             using (AlienFXDeviceRepository _repository = ObjectFactory.NewAlienFXDeviceRepository())
                 _repository.AllDevices.ForEach(AlienFXDeviceRepository.Unplug);
             CommunicationService.ClearSent();
+            CommunicationService.SendMilliseconds = 0;
             ApplicationSettings.EnableAPIAccess = true;
             PCSystemTypeReader.SystemType = 0;
             this.controller = new LightFXController();
@@ -89,15 +90,21 @@ namespace LightFX.Tests
         }
 
         [Fact]
-        public void Session_StartsAndDisablesTheController_AndAfterReleaseCallsAnswerNoInit()
+        public void Session_StartsAndDisablesTheController_AndReleaseLetsASendFinish_ThenCallsAnswerNoInit()
         {
             AlienFXDeviceRepository.Plug(Chassis());
+            AlienFXDeviceRepository.Plug(Strip());
             Assert.Equal(LFX_Result.LFX_Error_NoInit, this.controller.LFX_GetNumDevices(out _));
 
             Assert.Equal(LFX_Result.LFX_Success, this.controller.LFX_Initialize());
             Assert.True(ControllerStatusEventManager.ControllerDisabled);
 
+            // Released while the first of two devices' visualizations is out, the second still goes.
+            CommunicationService.SendMilliseconds = 100;
+            this.controller.LFX_Light(LFX_Position.LFX_All, Red);
+            this.UpdateAndWaitForSent(1);
             Assert.Equal(LFX_Result.LFX_Success, this.controller.LFX_Release());
+            Assert.Equal(2, CommunicationService.Sent.Count);
             Assert.False(ControllerStatusEventManager.ControllerDisabled);
             Assert.Equal(LFX_Result.LFX_Error_NoInit, this.controller.LFX_GetNumDevices(out _));
         }
@@ -232,6 +239,11 @@ namespace LightFX.Tests
             Assert.Equal(2, _sent.Count);
             Assert.Equal("strip", _sent[1].ProductId);
             Assert.Equal(new[] { "01030000000200FF00000000" }, Packets(_sent[1].Data));
+
+            // Null equals null; a light never equals null.
+            PhysicalLed _none = null;
+            Assert.True(_none == null);
+            Assert.True(_none != new PhysicalLed(0, "", 0));
         }
 
         [Fact]
