@@ -834,7 +834,7 @@ namespace LightFX
                     // Each LED contributes bit 1 << ID to the zone mask; for example IDs 0 and 3
                     // give mask 0x9. IDs of 32 or more do not fit a uint mask, because a shift
                     // count of 32 wraps back to bit 0 for int.
-                    _zoneLedMask = (uint)(1 << _leds[0].ID);
+                    _zoneLedMask = (uint)(ZONEBASE << _leds[0].ID);
                     _leds.RemoveAt(0);
 
                     int _index = 0;
@@ -844,7 +844,7 @@ namespace LightFX
                         // share one packet's mask.
                         if (_leds[_index] == _led)
                         {
-                            _zoneLedMask |= (uint)(1 << _leds[_index].ID);
+                            _zoneLedMask |= (uint)(ZONEBASE << _leds[_index].ID);
                             _leds.RemoveAt(_index);
                         }
                         else
@@ -858,7 +858,7 @@ namespace LightFX
                     // zones were set to the same values.
                     for (int _index = 0; _index < _leds.Count; ++_index)
                     {
-                        _zoneLedMask |= (uint)(1 << _leds[_index].ID);
+                        _zoneLedMask |= (uint)(ZONEBASE << _leds[_index].ID);
                     }
                     _leds.Clear();
                 }
