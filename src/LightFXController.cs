@@ -231,10 +231,9 @@ namespace LightFX
             if (resultCode != LFX_Result.LFX_Success || _led == null)
                 return resultCode;
 
-            uint _position = _led.Position;
             // The stored position bits are cast straight to LFX_Position, so an LED spanning
             // several areas reports a combined value.
-            lightLoc = (LFX_Position)_position;
+            lightLoc = (LFX_Position)_led.Position;
             return LFX_Result.LFX_Success;
         }
 
@@ -392,7 +391,7 @@ namespace LightFX
         #region Private
         private const byte ZONEBASE = 0x01;
         private const double minDuration = 0.2;
-        private const double maxDuration = 3.0f;
+        private const double maxDuration = 3.0;
         private const string apiVersion = "2.2.0.0";
 
         private bool allLedsCommandUsed = false;
@@ -641,13 +640,13 @@ namespace LightFX
                                     _id = Convert.ToInt32(_textReader.Value);
                                     break;
                                 case "Description":
-                                    _description = Convert.ToString(_textReader.Value);
+                                    _description = _textReader.Value;
                                     break;
                                 case "Position":
                                     // Positions are stored as hex with an optional 0x prefix; for
                                     // example "0x0020" becomes 32. This value is later tested
                                     // against the LFX_Position mask bits.
-                                    _location = uint.Parse(Convert.ToString(_textReader.Value).Replace("0x", ""), System.Globalization.NumberStyles.HexNumber);
+                                    _location = uint.Parse(_textReader.Value.Replace("0x", ""), System.Globalization.NumberStyles.HexNumber);
                                     break;
                             }
                         }
@@ -864,7 +863,7 @@ namespace LightFX
                 }
 
                 if (_zoneLedMask != 0)
-                    commandList.AddRange(_converter.ConvertToByteArray((AlienLabs.AlienFX.Tools.ActionEnum)((byte)_led.ActionType), _packetIndex++, 0, _zoneLedMask, _led.PrimaryColor.ToRealColor().ToString("X"), _led.SecondaryColor.ToRealColor().ToString("X"), true));
+                    commandList.AddRange(_converter.ConvertToByteArray((AlienLabs.AlienFX.Tools.ActionEnum)_led.ActionType, _packetIndex++, 0, _zoneLedMask, _led.PrimaryColor.ToRealColor().ToString("X"), _led.SecondaryColor.ToRealColor().ToString("X"), true));
             }
         }
 
