@@ -789,10 +789,10 @@ namespace LightFX
 
             if (device is AlienFXPseudoDeviceEnabler)
             {
-                AlienFXPseudoDeviceEnabler _controller = device as AlienFXPseudoDeviceEnabler;
+                AlienFXPseudoDeviceEnabler _enabler = device as AlienFXPseudoDeviceEnabler;
                 // The enabler's pseudo device adds its packets to the same list, so both go out in
                 // one visualisation on the enabler's product ID.
-                this.getCommandList(_controller.PseudoDevice, command, _commands);
+                this.getCommandList(_enabler.PseudoDevice, command, _commands);
             }
 
             if (_commands.Count > 0)
